@@ -14,7 +14,7 @@ namespace SyteLor.App;
 /// chave publica, que esta embutida no programa (ela nao segredo nenhum).
 public static class Licenca
 {
-    public const string Site = "https://print.vendor.example";
+    public static readonly string Site = Environment.GetEnvironmentVariable("SYTELOR_SITE") ?? "https://print.vendor.example";
 
     // Chave publica da assinatura, pareada com a CHAVE_PRIVADA guardada no site.
     // Ela nao segredo: serve so para o programa conferir que a licenca veio do site.
