@@ -5,8 +5,6 @@ using SyteLor.Core.Util;
 
 namespace SyteLor.Core.Editor;
 
-public enum Ferramenta { Selecionar, Seta, Linha, Retangulo, Elipse, Texto, Marcador, Livre }
-
 /// <summary>Uma marcação sobre uma foto (ou documento).</summary>
 public sealed class Anotacao
 {
@@ -26,7 +24,7 @@ public sealed class Anotacao
     public FrameworkElement? Elemento { get; private set; }
 
     public bool EhDoisPontos => Tipo is Ferramenta.Seta or Ferramenta.Linha;
-    public bool EhLivre => Tipo is Ferramenta.Marcador or Ferramenta.Livre;
+    public bool EhLivre => Tipo is Ferramenta.Marcador or Ferramenta.Caneta;
 
     public Rect Area
     {
