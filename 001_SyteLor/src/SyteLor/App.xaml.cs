@@ -332,7 +332,7 @@ public partial class App : Application
         }
         try
         {
-            var x = medidas.Split(',').Select(double.Parse).ToArray();
+            var x = medidas.Split(',').Select(n => double.Parse(n, System.Globalization.CultureInfo.InvariantCulture)).ToArray();
             var tela = CapturaTela.Capturar();
             var recorte = CapturaTela.Recortar(tela.Imagem, new System.Windows.Rect(
                 x[0] - tela.OrigemX, x[1] - tela.OrigemY, x[2], x[3]));
