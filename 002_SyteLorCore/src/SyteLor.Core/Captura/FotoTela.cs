@@ -67,8 +67,8 @@ public static class CapturaTela
     {
         int x = Math.Max(0, (int)Math.Round(area.X));
         int y = Math.Max(0, (int)Math.Round(area.Y));
-        int larg = Math.Min(fonte.PixelWidth - x, (int)Math.Round(area.Width));
-        int alt = Math.Min(fonte.PixelHeight - y, (int)Math.Round(area.Height));
+        int larg = Math.Min(fonte.PixelWidth, (int)Math.Round(area.X) + (int)Math.Round(area.Width)) - x;
+        int alt = Math.Min(fonte.PixelHeight, (int)Math.Round(area.Y) + (int)Math.Round(area.Height)) - y;
         if (larg < 1 || alt < 1) throw new InvalidOperationException("Area escolhida pequena demais.");
 
         var corte = new CroppedBitmap(fonte, new Int32Rect(x, y, larg, alt));

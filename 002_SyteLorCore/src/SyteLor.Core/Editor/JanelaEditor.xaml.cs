@@ -878,7 +878,10 @@ public partial class JanelaEditor : Window
         var pronto = Achatar();
         if (pronto == null) return;
         if (!SyteLor.Core.Util.AreaTransferencia.Copiar(pronto))
+        {
             MessageBox.Show(this, "Nao consegui usar a area de transferencia agora. Tente de novo.", "Print", MessageBoxButton.OK, MessageBoxImage.Warning);
+            return;
+        }
         Close();
     }
 
