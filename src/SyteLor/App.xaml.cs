@@ -332,10 +332,10 @@ public partial class App : Application
         }
         try
         {
-            var x = medidas.Split(',').Select(n => double.Parse(n, System.Globalization.CultureInfo.InvariantCulture)).ToArray();
+            var numeros = medidas.Split(',').Select(n => double.Parse(n, System.Globalization.CultureInfo.InvariantCulture)).ToArray();
             var tela = CapturaTela.Capturar();
             var recorte = CapturaTela.Recortar(tela.Imagem, new System.Windows.Rect(
-                x[0] - tela.OrigemX, x[1] - tela.OrigemY, x[2], x[3]));
+                numeros[0] - tela.OrigemX, numeros[1] - tela.OrigemY, numeros[2], numeros[3]));
             AreaTransferencia.Copiar(recorte);
             JanelaEditor.Mostrar(recorte, DateTime.Now);
             Log.Escrever($"editor aberto direto em {medidas}");

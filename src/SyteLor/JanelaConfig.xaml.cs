@@ -132,7 +132,7 @@ public partial class JanelaConfig : Window
         campo.Dica.Text = campo.DicaParada;
         Mostrar(campo);
 
-        // Letra sozinha aceitaria, mas aí o Nexo rouba a tecla de todo mundo e vira inimigo do usuário.
+        // Letra sozinha aceitaria, mas aí o SyteLor rouba a tecla de todo mundo e vira inimigo do usuário.
         var arriscada = campo.Mods == WpfMods.None && tecla >= WpfKey.A && tecla <= WpfKey.Z;
         Avisar(arriscada ? "Uma letra sozinha rouba a tecla de todos os programas. Junte Ctrl, Alt ou Shift." : "");
     }

@@ -3,7 +3,7 @@ using System.IO;
 namespace SyteLor.App;
 
 /// Diagnostico do SyteLor.
-/// Arquivo em %AppData%\NexoPrint\log.txt, zerado a cada 200 KB.
+/// Arquivo em %AppData%\SyteLor\log.txt, zerado a cada 200 KB.
 internal static class Log
 {
     public static string Caminho

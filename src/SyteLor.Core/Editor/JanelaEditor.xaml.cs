@@ -304,11 +304,11 @@ public partial class JanelaEditor : Window
             };
         }
 
-        foreach (var rem in Cores.Children.OfType<System.Windows.Controls.RadioButton>())
+        foreach (var botao in Cores.Children.OfType<System.Windows.Controls.RadioButton>())
         {
-            rem.Checked += (_, _) =>
+            botao.Checked += (_, _) =>
             {
-                if (rem.Tag is not SolidColorBrush pincel) return;
+                if (botao.Tag is not SolidColorBrush pincel) return;
                 _cor = pincel.Color;
                 if (_selecionado != null)
                 {
