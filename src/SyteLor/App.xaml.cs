@@ -334,7 +334,7 @@ public partial class App : Application
         {
             var numeros = medidas.Split(',').Select(n => double.Parse(n, System.Globalization.CultureInfo.InvariantCulture)).ToArray();
             var tela = CapturaTela.Capturar();
-            var recorte = CapturaTela.Recortar(tela.Imagem, new System.Windows.Rect(
+            var recorte = CapturaTela.Recortar(tela.Imagem, new Rect(
                 numeros[0] - tela.OrigemX, numeros[1] - tela.OrigemY, numeros[2], numeros[3]));
             AreaTransferencia.Copiar(recorte);
             JanelaEditor.Mostrar(recorte, DateTime.Now);
@@ -426,52 +426,52 @@ public sealed class Config
     public string TeclaRapida { get; set; } = "Snapshot";
     public string ModificadoresRapida { get; set; } = "Control, Shift";
 
-    public System.Windows.Input.Key TeclaWpf
+    public Key TeclaWpf
     {
-        get => Enum.TryParse(Tecla, out System.Windows.Input.Key k) ? k : Key.PrintScreen;
+        get => Enum.TryParse(Tecla, out Key k) ? k : Key.PrintScreen;
     }
 
-    public System.Windows.Input.ModifierKeys ModsWpf
+    public ModifierKeys ModsWpf
     {
-        get => Enum.TryParse(Modificadores, out System.Windows.Input.ModifierKeys m)
-            ? m : System.Windows.Input.ModifierKeys.None;
+        get => Enum.TryParse(Modificadores, out ModifierKeys m)
+            ? m : ModifierKeys.None;
     }
 
     /// <summary>A tecla do print rapido, no formato do WPF</summary>
-    public System.Windows.Input.Key TeclaRapidaWpf
+    public Key TeclaRapidaWpf
     {
-        get => Enum.TryParse(TeclaRapida, out System.Windows.Input.Key k) ? k : Key.PrintScreen;
+        get => Enum.TryParse(TeclaRapida, out Key k) ? k : Key.PrintScreen;
     }
 
-    public System.Windows.Input.ModifierKeys ModsRapidaWpf
+    public ModifierKeys ModsRapidaWpf
     {
-        get => Enum.TryParse(ModificadoresRapida, out System.Windows.Input.ModifierKeys m)
-            ? m : System.Windows.Input.ModifierKeys.None;
+        get => Enum.TryParse(ModificadoresRapida, out ModifierKeys m)
+            ? m : ModifierKeys.None;
     }
 
     public string Descricao => Descrever(ModsWpf, TeclaWpf);
     public string DescricaoRapida => Descrever(ModsRapidaWpf, TeclaRapidaWpf);
 
     /// <summary>Escreve a combinacao por extenso, ex: Ctrl + Shift + S</summary>
-    public static string Descrever(System.Windows.Input.ModifierKeys mods, System.Windows.Input.Key tecla)
+    public static string Descrever(ModifierKeys mods, Key tecla)
     {
         var partes = new List<string>();
-        if (mods.HasFlag(System.Windows.Input.ModifierKeys.Control))
+        if (mods.HasFlag(ModifierKeys.Control))
         {
             partes.Add("Ctrl");
         }
 
-        if (mods.HasFlag(System.Windows.Input.ModifierKeys.Alt))
+        if (mods.HasFlag(ModifierKeys.Alt))
         {
             partes.Add("Alt");
         }
 
-        if (mods.HasFlag(System.Windows.Input.ModifierKeys.Shift))
+        if (mods.HasFlag(ModifierKeys.Shift))
         {
             partes.Add("Shift");
         }
 
-        if (mods.HasFlag(System.Windows.Input.ModifierKeys.Windows))
+        if (mods.HasFlag(ModifierKeys.Windows))
         {
             partes.Add("Win");
         }

@@ -9,6 +9,7 @@ using System.Windows.Input;
 using System.Windows.Media;
 using System.Windows.Media.Imaging;
 using System.Windows.Shapes;
+using SyteLor.Core.Util;
 using MediaColor = System.Windows.Media.Color;
 using MediaImage = System.Windows.Controls.Image;
 using MediaPoint = System.Windows.Point;
@@ -84,7 +85,7 @@ public partial class JanelaEditor : Window
     /// <summary>Abre a janela carregando os prints das ultimas sessoes. So usa o que ja existir.</summary>
     public static bool AbrirHistorico()
     {
-        if (_aberta == null && SyteLor.Core.Util.Historico.Recentes(1).Count == 0) return false;
+        if (_aberta == null && Historico.Recentes(1).Count == 0) return false;
         if (_aberta == null)
         {
             var j = new JanelaEditor();
@@ -128,7 +129,7 @@ public partial class JanelaEditor : Window
         var ja = _docs.Select(d => d.Arquivo).ToHashSet(StringComparer.OrdinalIgnoreCase);
         var pos = 0;
         // mais antigo na esquerda, assim a ultima selecionada vira a mais nova e fica na direita
-        foreach (var arq in SyteLor.Core.Util.Historico.Recentes(AbasDoHistorico).AsEnumerable().Reverse())
+        foreach (var arq in Historico.Recentes(AbasDoHistorico).AsEnumerable().Reverse())
         {
             if (ja.Contains(arq)) continue;
             var d = Documento.DoArquivo(arq);
@@ -166,7 +167,7 @@ public partial class JanelaEditor : Window
         var miniatura = new MediaImage
         {
             Source = doc.PrepararMiniatura(56, 38),
-            Stretch = System.Windows.Media.Stretch.Uniform,
+            Stretch = Stretch.Uniform,
             Width = 56,
             Height = 38,
             SnapsToDevicePixels = true
@@ -178,7 +179,7 @@ public partial class JanelaEditor : Window
             Text = doc.Rotulo,
             Foreground = new SolidColorBrush(MediaColor.FromRgb(140, 160, 184)),
             FontSize = 10,
-            HorizontalAlignment = System.Windows.HorizontalAlignment.Center,
+            HorizontalAlignment = HorizontalAlignment.Center,
             Margin = new Thickness(0, 3, 0, 0)
         });
 
@@ -304,7 +305,7 @@ public partial class JanelaEditor : Window
             };
         }
 
-        foreach (var botao in Cores.Children.OfType<System.Windows.Controls.RadioButton>())
+        foreach (var botao in Cores.Children.OfType<RadioButton>())
         {
             botao.Checked += (_, _) =>
             {
@@ -836,7 +837,7 @@ public partial class JanelaEditor : Window
             "SyteLor", MessageBoxButton.YesNo, MessageBoxImage.Question, MessageBoxResult.No) != MessageBoxResult.Yes) return;
 
         var doc = _atual;
-        SyteLor.Core.Util.Historico.Apagar(doc.Arquivo);
+        Historico.Apagar(doc.Arquivo);
         LimparTela();
         var pos = _docs.IndexOf(doc);
         _docs.Remove(doc);
@@ -877,7 +878,7 @@ public partial class JanelaEditor : Window
     {
         var pronto = Achatar();
         if (pronto == null) return;
-        if (!SyteLor.Core.Util.AreaTransferencia.Copiar(pronto))
+        if (!AreaTransferencia.Copiar(pronto))
         {
             MessageBox.Show(this, "Nao consegui usar a area de transferencia agora. Tente de novo.", "Print", MessageBoxButton.OK, MessageBoxImage.Warning);
             return;
@@ -892,11 +893,11 @@ public partial class JanelaEditor : Window
         var dlg = new Microsoft.Win32.SaveFileDialog
         {
             Filter = "Imagem PNG (*.png)|*.png",
-            InitialDirectory = SyteLor.Core.Util.AreaTransferencia.PastaPadrao(),
+            InitialDirectory = AreaTransferencia.PastaPadrao(),
             FileName = "print-" + DateTime.Now.ToString("yyyyMMdd-HHmmss") + "-marcado.png"
         };
         if (dlg.ShowDialog(this) != true) return;
-        SyteLor.Core.Util.AreaTransferencia.SalvarPng(pronto, dlg.FileName);
+        AreaTransferencia.SalvarPng(pronto, dlg.FileName);
     }
 
     private void Teclado(object sender, KeyEventArgs e)
