@@ -334,8 +334,8 @@ public partial class App : Application
         {
             var numeros = medidas.Split(',').Select(n => double.Parse(n, System.Globalization.CultureInfo.InvariantCulture)).ToArray();
             var tela = CapturaTela.Capturar();
-            var recorte = CapturaTela.Recortar(tela.Imagem, new Rect(
-                numeros[0] - tela.OrigemX, numeros[1] - tela.OrigemY, numeros[2], numeros[3]));
+            var recorte = CapturaTela.Recortar(tela.Imagem, tela.ParaFoto(new Rect(
+                numeros[0], numeros[1], numeros[2], numeros[3])));
             AreaTransferencia.Copiar(recorte);
             JanelaEditor.Mostrar(recorte, DateTime.Now);
             Log.Escrever($"editor aberto direto em {medidas}");
